@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Text;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using EasyAnalyzerGateway.Core.Adapters;
@@ -38,7 +39,7 @@ namespace Urit5160
             _server.ConnectionAccepted += (s, e) => RunOnUi(() => SetAnalyzerStatus(true));
             _server.ConnectionClosed += (s, e) => RunOnUi(() => SetAnalyzerStatus(false));
             _server.ErrorOccurred += (s, message) => Log($"Ошибка приёма: {message}");
-            _server.MessageReceived += (s, message) => Log($"Получено сообщение HL7 ({message.Length} байт)");
+            _server.MessageReceived += Server_MessageReceived;
 
             FormClosing += (s, e) => _server.Stop();
         }
@@ -191,6 +192,41 @@ namespace Urit5160
             {
                 Log("Настройки сохранены");
                 ApplyConfiguration();
+            }
+        }
+
+        /// <summary>
+        /// Результат анализатора: разбор ORU^R01, отправка адаптеру шлюза и запись в базу.
+        /// Вызывается из потока приёма.
+        /// </summary>
+        private async void Server_MessageReceived(object sender, byte[] message)
+        {
+            // Снимок текущих настроек: они могут смениться, пока идёт отправка.
+            var config = _config;
+            var adapterClient = _adapterClient;
+            var repository = _repository;
+            try
+            {
+                var result = _parser.Parse(message);
+                if (result == null)
+                {
+                    Log("Сообщение от анализатора пропущено: не ORU^R01 или без результатов");
+                    return;
+                }
+
+                Log($"Результат от анализатора: образец {result.SpecimenId}, параметров: {result.Results.Count}");
+                var sent = Hl7MessageBuilder.BuildOruR01Message(result, config.EquipmentId, config.SendingApplication);
+                var sendResult = await adapterClient.SendAsync(sent);
+                await repository.SaveAnalysisResultAsync(result, sendResult, config.EquipmentId,
+                    Encoding.UTF8.GetString(message), Encoding.UTF8.GetString(sent), sendResult.RawAck);
+
+                Log(sendResult.Success
+                    ? $"Образец {result.SpecimenId}: адаптер принял результат (ACK {sendResult.AckControlId})"
+                    : $"Образец {result.SpecimenId}: результат не принят ({sendResult.Status}): {sendResult.Message}");
+            }
+            catch (Exception ex)
+            {
+                Log($"Ошибка обработки результата: {ex.Message}");
             }
         }
 
