@@ -3,12 +3,14 @@ using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
+using EasyAnalyzerGateway.ClientNotifications;
 using EasyAnalyzerGateway.Core.Adapters;
 using EasyAnalyzerGateway.Core.Data;
 using EasyAnalyzerGateway.Core.Data.Sqlite;
 using EasyAnalyzerGateway.Core.Logging;
 using Urit5160.Communication;
 using Urit5160.Configuration;
+using Urit5160.Notifications;
 using Urit5160.Parsers;
 
 namespace Urit5160
@@ -30,6 +32,8 @@ namespace Urit5160
         private DatabaseManager _databaseManager;
         private IAnalysisResultRepository _repository;
         private RemoteAdapterClient _adapterClient;
+        private Urit5160NotificationTransportHost _notificationTransportHost;
+        private ClientNotificationPoller _notificationPoller;
 
         public MainForm()
         {
@@ -41,7 +45,11 @@ namespace Urit5160
             _server.ErrorOccurred += (s, message) => Log($"Ошибка приёма: {message}");
             _server.MessageReceived += Server_MessageReceived;
 
-            FormClosing += (s, e) => _server.Stop();
+            FormClosing += (s, e) =>
+            {
+                _server.Stop();
+                StopNotifications();
+            };
         }
 
         private void InitializeUI()
@@ -159,12 +167,13 @@ namespace Urit5160
         }
 
         /// <summary>
-        /// Применяет текущую конфигурацию: очистка логов, база данных, клиент адаптера и
-        /// перезапуск приёма на порту TcpListenPort.
+        /// Применяет текущую конфигурацию: очистка логов, база данных, клиент адаптера,
+        /// перезапуск приёма на порту TcpListenPort и уведомлений.
         /// </summary>
         private void ApplyConfiguration()
         {
             _server.Stop();
+            StopNotifications();
             try
             {
                 _logger.DeleteOldLogs(_config.LogRetentionDays);
@@ -175,12 +184,53 @@ namespace Urit5160
                 _server.Start(_config.TcpListenPort);
                 lblListenPort.Text = $"Приём от Urit5160: порт {_config.TcpListenPort}";
                 Log($"Приём от Urit5160 запущен на порту {_config.TcpListenPort}; адаптер {_config.AdapterHost}:{_config.AdapterPort}");
+                StartNotifications();
             }
             catch (Exception ex)
             {
                 lblListenPort.Text = "Приём от Urit5160: не запущен";
                 Log($"Ошибка запуска: {ex.Message}");
             }
+        }
+
+        /// <summary>
+        /// Регистрация и опрос уведомлений шлюза, если они включены. Без HTTP API уведомлений
+        /// программа работает дальше, а причина пишется в журнал.
+        /// </summary>
+        private void StartNotifications()
+        {
+            if (!_config.NotificationsEnabled)
+            {
+                Log("Уведомления выключены");
+                return;
+            }
+
+            try
+            {
+                _notificationTransportHost = new Urit5160NotificationTransportHost(_config);
+            }
+            catch (Exception ex)
+            {
+                Log(ex.Message);
+                return;
+            }
+
+            _notificationPoller = new ClientNotificationPoller(_notificationTransportHost.Transport,
+                new Urit5160NotificationDatabase(_databaseManager),
+                new Urit5160NotificationConfiguration(_config),
+                Urit5160NotificationConstants.TablePrefix);
+            _notificationPoller.NotificationReceived += (s, notification) => Log($"Уведомление: {notification.Message}");
+            _notificationPoller.ErrorOccurred += (s, message) => Log($"Ошибка уведомлений: {message}");
+            _notificationPoller.Start();
+            Log($"Уведомления: опрос {Urit5160NotificationTransportHost.ResolveNotificationBaseUrl(_config)} каждые {_config.NotificationsPollingIntervalSeconds} с");
+        }
+
+        private void StopNotifications()
+        {
+            _notificationPoller?.Stop();
+            _notificationPoller = null;
+            _notificationTransportHost?.Dispose();
+            _notificationTransportHost = null;
         }
 
         private void BtnSettings_Click(object sender, EventArgs e)
