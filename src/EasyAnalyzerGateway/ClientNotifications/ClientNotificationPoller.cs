@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
@@ -78,10 +79,20 @@ namespace EasyAnalyzerGateway.ClientNotifications
             try
             {
                 await _transport.RegisterAsync();
-                foreach (var notification in await _transport.GetNotificationsAsync())
+                var notifications = await _transport.GetNotificationsAsync();
+                using (var connection = _database.GetConnection())
                 {
-                    if (StoreIfNew(notification))
-                        NotificationReceived?.Invoke(this, notification);
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.CommandText = $"CREATE TABLE IF NOT EXISTS {_tableName} (id TEXT PRIMARY KEY, message TEXT, created_at TEXT, received_at TEXT NOT NULL)";
+                        command.ExecuteNonQuery();
+                    }
+
+                    foreach (var notification in notifications)
+                    {
+                        if (StoreIfNew(connection, notification))
+                            NotificationReceived?.Invoke(this, notification);
+                    }
                 }
             }
             catch (Exception ex)
@@ -90,14 +101,10 @@ namespace EasyAnalyzerGateway.ClientNotifications
             }
         }
 
-        private bool StoreIfNew(ClientNotification notification)
+        private bool StoreIfNew(SQLiteConnection connection, ClientNotification notification)
         {
-            using (var connection = _database.GetConnection())
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = $"CREATE TABLE IF NOT EXISTS {_tableName} (id TEXT PRIMARY KEY, message TEXT, created_at TEXT, received_at TEXT NOT NULL)";
-                command.ExecuteNonQuery();
-
                 command.CommandText = $"INSERT OR IGNORE INTO {_tableName} (id, message, created_at, received_at) VALUES (@id, @message, @createdAt, @receivedAt)";
                 command.Parameters.AddWithValue("@id", notification.Id);
                 command.Parameters.AddWithValue("@message", notification.Message);
