@@ -375,12 +375,9 @@ namespace Urit5160
 
             if (errors.Count > 0)
             {
-                // After the message, LoadSettings refills every field from the unchanged
-                // configuration, so all edits made in the form are replaced.
+                // Поля остаются как введены, чтобы пользователь исправил только ошибочные.
                 MessageBox.Show($"Необходимо исправить следующие поля:\n- {string.Join("\n- ", errors)}", 
                     "Ошибка валидации", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                // Откатываем значения
-                LoadSettings();
                 return;
             }
 
