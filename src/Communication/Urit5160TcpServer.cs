@@ -180,10 +180,10 @@ namespace Urit5160.Communication
             sb.Append('\r');
 
             var ack = Encoding.UTF8.GetBytes(sb.ToString());
-            var mllp = new List<byte> { 0x0B };
+            var mllp = new List<byte> { MLLP_START };
             mllp.AddRange(ack);
-            mllp.Add(0x1C); // FS
-            mllp.Add(0x0D); // CR
+            mllp.Add(MLLP_END);
+            mllp.Add(MLLP_CR);
             return mllp.ToArray();
         }
 
@@ -291,18 +291,18 @@ namespace Urit5160.Communication
 
                 if (!foundStart)
                 {
-                    if (b == 0x0B) foundStart = true;
+                    if (b == MLLP_START) foundStart = true;
                     continue;
                 }
 
-                if (prevWasFs && b == 0x0D)
+                if (prevWasFs && b == MLLP_CR)
                 {
                     complete = true;
                     nextOffset = i + 1;
                     return true;
                 }
 
-                if (b == 0x1C)
+                if (b == MLLP_END)
                 {
                     prevWasFs = true;
                     continue;
@@ -310,7 +310,7 @@ namespace Urit5160.Communication
 
                 if (prevWasFs)
                 {
-                    ms.WriteByte(0x1C);
+                    ms.WriteByte(MLLP_END);
                     prevWasFs = false;
                 }
 
