@@ -11,6 +11,7 @@ using EasyAnalyzerGateway.Core.Data.Sqlite;
 using EasyAnalyzerGateway.Core.Logging;
 using EasyAnalyzerGateway.Core.Models;
 using Urit5160.Configuration;
+using Urit5160.Notifications;
 
 namespace Urit5160
 {
@@ -134,7 +135,7 @@ namespace Urit5160
             { 
                 Location = new Point(150, currentY), 
                 Size = new Size(fieldWidth, 20),
-                MaxLength = 128
+                MaxLength = Urit5160EquipmentIdLimits.MaxLength
             };
             // The handler strips disallowed characters as they are typed or pasted.
             txtEquipmentId.TextChanged += TxtEquipmentId_TextChanged;
@@ -144,7 +145,7 @@ namespace Urit5160
             // Подсказка под полем
             var lblEquipmentIdHint = new Label
             {
-                Text = "(5-128 символов: A-Z, a-z, 0-9, -, _)",
+                Text = Urit5160EquipmentIdLimits.HintText,
                 Location = new Point(150, currentY + 22),
                 Size = new Size(300, 20),
                 ForeColor = Color.Gray,
@@ -187,8 +188,7 @@ namespace Urit5160
             var lblNotificationsPollingInterval = new Label { Text = "Опрос уведомл. (сек):", Location = new Point(leftMargin, currentY), Size = new Size(labelWidth, 20) };
             // Four digits cover the 3600-second upper bound.
             txtNotificationsPollingInterval = new TextBox { Location = new Point(150, currentY), Size = new Size(100, 20), MaxLength = 4 };
-            // These bounds must match the ones in LoadSettings and BtnOK_Click.
-            var lblNotificationsPollingHint = new Label { Text = $"({15}-{3600})", Location = new Point(260, currentY), Size = new Size(160, 20), ForeColor = Color.Gray, Font = new Font(Font.FontFamily, 8) };
+            var lblNotificationsPollingHint = new Label { Text = $"({Urit5160NotificationConstants.MinNotificationsPollingIntervalSeconds}-{Urit5160NotificationConstants.MaxNotificationsPollingIntervalSeconds})", Location = new Point(260, currentY), Size = new Size(160, 20), ForeColor = Color.Gray, Font = new Font(Font.FontFamily, 8) };
             Controls.Add(lblNotificationsPollingInterval);
             Controls.Add(txtNotificationsPollingInterval);
             Controls.Add(lblNotificationsPollingHint);
@@ -273,14 +273,14 @@ namespace Urit5160
             txtAdapterHost.Text = _config.AdapterHost ?? string.Empty;
             txtAdapterPort.Text = _config.AdapterPort > 0 ? _config.AdapterPort.ToString() : string.Empty;
             txtAdapterHttpPort.Text = _config.AdapterHttpPort > 0 ? _config.AdapterHttpPort.ToString() : string.Empty;
-            txtTcpListenPort.Text = _config.TcpListenPort > 0 ? _config.TcpListenPort.ToString() : 2575.ToString();
+            txtTcpListenPort.Text = _config.TcpListenPort > 0 ? _config.TcpListenPort.ToString() : Urit5160AdapterConfiguration.DefaultTcpListenPort.ToString();
             txtEquipmentId.Text = _config.EquipmentId ?? string.Empty;
             txtLogRetentionDays.Text = _config.LogRetentionDays.ToString();
             chkNotificationsEnabled.Checked = _config.NotificationsEnabled;
-            int pi = _config.NotificationsPollingIntervalSeconds;
-            if (pi < 15 || pi > 3600)
-                pi = 60;
-            txtNotificationsPollingInterval.Text = pi.ToString();
+            int pollingInterval = _config.NotificationsPollingIntervalSeconds;
+            if (pollingInterval < Urit5160NotificationConstants.MinNotificationsPollingIntervalSeconds || pollingInterval > Urit5160NotificationConstants.MaxNotificationsPollingIntervalSeconds)
+                pollingInterval = Urit5160AdapterConfiguration.DefaultNotificationsPollingIntervalSeconds;
+            txtNotificationsPollingInterval.Text = pollingInterval.ToString();
         }
 
         /// <summary>
@@ -351,8 +351,8 @@ namespace Urit5160
             }
             // This is checked even when notifications are off, so an out-of-range value blocks
             // saving either way.
-            if (!int.TryParse(txtNotificationsPollingInterval.Text.Trim(), out int notifInterval) || notifInterval < 15 || notifInterval > 3600)
-                errors.Add($"Опрос уведомлений (от {15} до {3600} секунд)");
+            if (!int.TryParse(txtNotificationsPollingInterval.Text.Trim(), out int notifInterval) || notifInterval < Urit5160NotificationConstants.MinNotificationsPollingIntervalSeconds || notifInterval > Urit5160NotificationConstants.MaxNotificationsPollingIntervalSeconds)
+                errors.Add($"Опрос уведомлений (от {Urit5160NotificationConstants.MinNotificationsPollingIntervalSeconds} до {Urit5160NotificationConstants.MaxNotificationsPollingIntervalSeconds} секунд)");
 
             // Валидация Equipment ID
             if (string.IsNullOrWhiteSpace(txtEquipmentId.Text))
@@ -363,9 +363,9 @@ namespace Urit5160
             {
                 string equipmentId = txtEquipmentId.Text.Trim();
                 // Length is measured after trimming surrounding spaces.
-                if (equipmentId.Length < 5 || equipmentId.Length > 128)
+                if (equipmentId.Length < Urit5160EquipmentIdLimits.MinLength || equipmentId.Length > Urit5160EquipmentIdLimits.MaxLength)
                 {
-                    errors.Add($"Код оборудования (должен быть от {5} до {128} символов)");
+                    errors.Add($"Код оборудования (должен быть от {Urit5160EquipmentIdLimits.MinLength} до {Urit5160EquipmentIdLimits.MaxLength} символов)");
                 }
                 else if (!IsValidEquipmentId(equipmentId))
                 {
@@ -446,9 +446,9 @@ namespace Urit5160
             string equipmentId = txtEquipmentId.Text.Trim();
             // The test message is built from the equipment code, so the code must pass the same
             // rules as on save.
-            if (equipmentId.Length < 5 || equipmentId.Length > 128 || !IsValidEquipmentId(equipmentId))
+            if (equipmentId.Length < Urit5160EquipmentIdLimits.MinLength || equipmentId.Length > Urit5160EquipmentIdLimits.MaxLength || !IsValidEquipmentId(equipmentId))
             {
-                MessageBox.Show($"Код оборудования должен быть от {5} до {128} символов (A-Z, a-z, 0-9, -, _)", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show($"Код оборудования должен быть от {Urit5160EquipmentIdLimits.MinLength} до {Urit5160EquipmentIdLimits.MaxLength} символов (A-Z, a-z, 0-9, -, _)", "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 txtEquipmentId.Focus();
                 return;
             }
@@ -728,7 +728,7 @@ namespace Urit5160
             {
                 textBox.BackColor = Color.White;
             }
-            else if (filteredText.Length >= 5 && filteredText.Length <= 128)
+            else if (filteredText.Length >= Urit5160EquipmentIdLimits.MinLength && filteredText.Length <= Urit5160EquipmentIdLimits.MaxLength)
             {
                 textBox.BackColor = Color.LightGreen;
             }
@@ -755,7 +755,7 @@ namespace Urit5160
         /// </summary>
         private bool IsValidEquipmentId(string id)
         {
-            if (string.IsNullOrEmpty(id) || id.Length < 5 || id.Length > 128)
+            if (string.IsNullOrEmpty(id) || id.Length < Urit5160EquipmentIdLimits.MinLength || id.Length > Urit5160EquipmentIdLimits.MaxLength)
                 return false;
             
             foreach (char c in id)

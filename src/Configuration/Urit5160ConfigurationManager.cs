@@ -58,7 +58,7 @@ namespace Urit5160.Configuration
                     MigrateNotificationBaseUrl(config);
 
                 if (config != null && config.TcpListenPort <= 0)
-                    config.TcpListenPort = 2575;
+                    config.TcpListenPort = Urit5160AdapterConfiguration.DefaultTcpListenPort;
 
                 if (config != null && string.IsNullOrWhiteSpace(config.DatabasePath))
                     config.DatabasePath = "data/urit5160.db";

@@ -12,8 +12,8 @@ namespace Urit5160.Notifications
             _config = config;
         }
 
-        public bool NotificationsEnabled => _config?.NotificationsEnabled ?? true;
+        public bool NotificationsEnabled => _config?.NotificationsEnabled ?? Urit5160AdapterConfiguration.DefaultNotificationsEnabled;
 
-        public int NotificationsPollingIntervalSeconds => _config?.NotificationsPollingIntervalSeconds ?? 60;
+        public int NotificationsPollingIntervalSeconds => _config?.NotificationsPollingIntervalSeconds ?? Urit5160AdapterConfiguration.DefaultNotificationsPollingIntervalSeconds;
     }
 }
