@@ -503,7 +503,7 @@ namespace Urit5160
         /// Sends one HL7 test message, reads one reply and returns the parsed ACK. Network failures
         /// and timeouts come back as Unavailable results rather than exceptions.
         /// </summary>
-        private async Task<EasyAnalyzerGateway.Core.Models.SendResult> TestConnectionAsync(string host, int port, string equipmentId)
+        private async Task<SendResult> TestConnectionAsync(string host, int port, string equipmentId)
         {
             System.Net.Sockets.TcpClient tcpClient = null;
             System.Net.Sockets.NetworkStream stream = null;
@@ -528,7 +528,7 @@ namespace Urit5160
 
                 if (completedTask != connectTask)
                 {
-                    return new EasyAnalyzerGateway.Core.Models.SendResult
+                    return new SendResult
                     {
                         Success = false,
                         Status = AckStatus.Unavailable,
@@ -544,7 +544,7 @@ namespace Urit5160
 
                 if (!tcpClient.Connected)
                 {
-                    return new EasyAnalyzerGateway.Core.Models.SendResult
+                    return new SendResult
                     {
                         Success = false,
                         Status = AckStatus.Unavailable,
@@ -570,7 +570,7 @@ namespace Urit5160
 
                 if (completedReadTask != readTask)
                 {
-                    return new EasyAnalyzerGateway.Core.Models.SendResult
+                    return new SendResult
                     {
                         Success = false,
                         Status = AckStatus.Unavailable,
@@ -587,7 +587,7 @@ namespace Urit5160
                 {
                     // Парсим ACK ответ
                     string ackResponse = Encoding.UTF8.GetString(ackBuffer, 0, bytesRead);
-                    var ackResult = EasyAnalyzerGateway.Core.Adapters.RemoteAdapterClient.ParseAckResponse(ackResponse);
+                    var ackResult = RemoteAdapterClient.ParseAckResponse(ackResponse);
 
                     // Сохраняем тестовое сообщение в БД
                     if (_analysisResultRepository != null)
@@ -595,7 +595,7 @@ namespace Urit5160
                         try
                         {
                             // The test record has no specimen or sample type.
-                            var testResult = new EasyAnalyzerGateway.Core.Models.AnalysisResult
+                            var testResult = new AnalysisResult
                             {
                                 SpecimenId = null,
                                 SampleType = null
@@ -620,7 +620,7 @@ namespace Urit5160
                 else
                 {
                     // ACK не получен
-                    var noAckResult = new EasyAnalyzerGateway.Core.Models.SendResult
+                    var noAckResult = new SendResult
                     {
                         Success = false,
                         Status = AckStatus.Unavailable,
@@ -634,7 +634,7 @@ namespace Urit5160
                     {
                         try
                         {
-                            var testResult = new EasyAnalyzerGateway.Core.Models.AnalysisResult
+                            var testResult = new AnalysisResult
                             {
                                 SpecimenId = null,
                                 SampleType = null
@@ -659,7 +659,7 @@ namespace Urit5160
             }
             catch (System.Net.Sockets.SocketException ex)
             {
-                return new EasyAnalyzerGateway.Core.Models.SendResult
+                return new SendResult
                 {
                     Success = false,
                     Status = AckStatus.Unavailable,
@@ -670,7 +670,7 @@ namespace Urit5160
             }
             catch (Exception ex)
             {
-                return new EasyAnalyzerGateway.Core.Models.SendResult
+                return new SendResult
                 {
                     Success = false,
                     Status = AckStatus.Unavailable,
