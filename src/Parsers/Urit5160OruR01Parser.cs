@@ -226,20 +226,20 @@ namespace Urit5160.Parsers
                    || value.Trim().StartsWith("^", StringComparison.Ordinal);
         }
 
-        private static string ExtractHl7Component(string fields)
+        private static string ExtractHl7Component(string field)
         {
-            if (string.IsNullOrWhiteSpace(fields))
+            if (string.IsNullOrWhiteSpace(field))
                 return null;
-            var parts = fields.Split('^');
+            var parts = field.Split('^');
             return parts.Length > 0 ? parts[0].Trim() : null;
         }
 
-        private static string ExtractHl7Component(string fields, int fieldIndex)
+        private static string ExtractHl7Component(string segment, int fieldIndex)
         {
-            if (string.IsNullOrWhiteSpace(fields))
+            if (string.IsNullOrWhiteSpace(segment))
                 return null;
 
-            var parts = fields.Split('|');
+            var parts = segment.Split('|');
             if (parts.Length <= fieldIndex)
                 return null;
 
